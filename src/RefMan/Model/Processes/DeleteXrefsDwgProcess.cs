@@ -1,0 +1,105 @@
+using RefMan;
+
+namespace Brimeto.RefMan.Model.Processes
+{
+    using Autodesk.AutoCAD.DatabaseServices;
+
+    /// <summary>
+    /// Erases every insert and the definition of each reference the data manager marks for
+    /// deletion.
+    /// </summary>
+    internal class DeleteXrefsDwgProcess : DwgFileProcess
+    {
+        protected override int _ProcessDb(Database acDb, CadFileEntry CadFileEntry, CadFileProcessCfg cfg)
+        {
+            DeleteXrefs(acDb, CadFileEntry, cfg.XrefDataManager);
+            return 0;
+        }
+
+        private void DeleteXrefs(Database acDb, CadFileEntry CadFileEntry, XrefDataManager XrefDataManager)
+        {
+            if (acDb == null)
+                return;
+
+            using (var tr = acDb.TransactionManager.StartTransaction())
+            {
+                // Only direct children of the host drawing are visited; nested references are left
+                // as they are.
+                XrefGraph graph = acDb.GetHostDwgXrefGraph(false);
+                XrefGraphNode parent = graph.HostDrawing;
+                for (int i = 0; i < parent.NumOut; i++)
+                {
+                    XrefGraphNode node = (XrefGraphNode)(parent.Out(i));
+                    var xrefName = node.Name;
+
+                    XrefEntry XrefEntry;
+                    using (BlockTableRecord btr = (BlockTableRecord)tr.GetObject(node.BlockTableRecordId, OpenMode.ForRead))
+                    {
+                        XrefEntry = new XrefEntry(CadFileEntry.DirectoryName, btr.PathName, xrefName, btr.Name);
+                    }
+
+                    // Entries are matched by file name only, so two references with the same file
+                    // name in different folders share one setting.
+                    var xrefDataEntry = XrefDataManager.GetXrefEntryFromFileName(XrefEntry.FileName);
+
+                    if (xrefDataEntry != null && xrefDataEntry.Delete == true)
+                    {
+                        using (BlockTableRecord btr = (BlockTableRecord)tr.GetObject(node.BlockTableRecordId, OpenMode.ForRead))
+                        {
+                            var ids = btr.GetBlockReferenceIds(false, false);
+                            foreach (ObjectId id in ids)
+                            {
+                                using (BlockReference entity = (BlockReference)tr.GetObject(id, OpenMode.ForWrite))
+                                {
+                                    if (entity != null && !entity.IsDisposed && !entity.IsErased)
+                                    {
+                                        // Erasing an entity on a frozen or locked layer fails, so
+                                        // the layer is opened for write and unlocked and thawed
+                                        // for the erase, then restored to its former state.
+                                        bool Frozen = false;
+                                        bool Locked = false;
+
+                                        ObjectId id2 = entity.LayerId;
+                                        using (LayerTableRecord entity2 = (LayerTableRecord)tr.GetObject(id2, OpenMode.ForRead))
+                                        {
+                                            if (entity2.IsFrozen || entity2.IsLocked)
+                                                entity2.UpgradeOpen();
+
+                                            if (entity2.IsFrozen)
+                                            {
+                                                Frozen = true;
+                                                entity2.IsFrozen = false;
+                                            }
+
+                                            if (entity2.IsLocked)
+                                            {
+                                                Locked = true;
+                                                entity2.IsLocked = false;
+                                            }
+
+                                            entity.Erase();
+
+                                            if (Frozen) entity2.IsFrozen = true;
+                                            if (Locked) entity2.IsLocked = true;
+                                        }
+                                    }
+                                }
+                            }
+
+                            // The definition is erased after all its inserts, because a block
+                            // still referenced cannot be erased.
+                            if (btr.IsErased == false)
+                            {
+                                btr.UpgradeOpen();
+                                btr.Erase();
+                            }
+                        }
+                    }
+                }
+                // Nothing is written to the database unless this commit runs; an exception leaves
+                // the drawing unchanged.
+                tr.Commit();
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Brimeto.RefMan.View
+{
+    /// <summary>
+    /// Interaction logic for AddFilesUserControl.xaml
+    /// </summary>
+    public partial class AddFilesUserControl : UserControl
+    {
+        /// <summary>
+        /// Builds the control from its XAML; all content is declared there.
+        /// </summary>
+        public AddFilesUserControl() => InitializeComponent();
+    }
+}
