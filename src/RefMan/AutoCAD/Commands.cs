@@ -9,7 +9,6 @@ using ACApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 using Brimeto.AuthAPI;
 
 namespace Brimeto.RefMan.AutoCAD

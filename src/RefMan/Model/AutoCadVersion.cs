@@ -52,18 +52,17 @@ namespace Brimeto.RefMan.Model
         /// <summary>Reads the version from the Dwg</summary>
         public static readonly AutoCadVersion AsInDwg = new AutoCadVersion();
 
-        // Versions 2000 and 2004 are both stored as DwgVersion.AC1015.
         /// <see cref="AsInDwg"/>
         /// <summary><para>
         /// Saves in AC1015 file format.
-        /// </para><para>
-        /// Versions 2000 and 2004 are both stored as <see cref="DwgVersion.AC1015"/>.
         /// </para></summary>
         public static readonly AutoCadVersion AutoCad2000 = new AutoCadVersion(DwgVersion.AC1015);
 
         /// <see cref="AsInDwg"/>
-        /// <see cref="AutoCad2000"/>
-        public static readonly AutoCadVersion AutoCad2004 = new AutoCadVersion(DwgVersion.AC1015);
+        /// <summary><para>
+        /// Saves in AC1018 file format.
+        /// </para></summary>
+        public static readonly AutoCadVersion AutoCad2004 = new AutoCadVersion(DwgVersion.AC1018);
 
         /// <see cref="AsInDwg"/>
         /// <summary><para>
@@ -95,8 +94,6 @@ namespace Brimeto.RefMan.Model
         public static AutoCadVersion FromString(string version)
         {
                  // Exact, case-sensitive match, so "2018 " or null fall through to AsInDwg.
-                 // AutoCad2000 and AutoCad2004 are distinct instances with the same DwgVersion, so
-                 // compare DwgVersion rather than references.
                  if (string.Equals(version, "2000")) return AutoCad2000;
             else if (string.Equals(version, "2004")) return AutoCad2004;
             else if (string.Equals(version, "2007")) return AutoCad2007;

@@ -25,11 +25,7 @@ namespace Brimeto.RefMan.Model
 			DwgIsReadOnly,
 			DwgIsOpen,
 			DwgIsNotReadable,
-			/// <summary>
-			/// Shares the value of DwgIsNotReadable, so a failed save and a failed read show as the
-			/// same status.
-			/// </summary>
-			CouldNotWriteDwg = DwgIsNotReadable,
+			CouldNotWriteDwg,
 			CouldNotCreateBak,
 			CouldNotCreateDir,
 			BindInsertLayerConflict,
@@ -265,9 +261,10 @@ namespace Brimeto.RefMan.Model
 				Result = OperationStatus.UnknownError;
 				return;
 			}
-			// Reached with no layer conflicts still means Success, even when a save inside
-			// WriteDwg set a failure status.
-			if (BindDwgProcess.DuplicatedLayers.Keys.Count == 0)
+			// A failure that WriteDwg set during the pass stays the Result.
+			if (Result != OperationStatus.NotFinished)
+				Logger.Debug("Done with " + Result);
+			else if (BindDwgProcess.DuplicatedLayers.Keys.Count == 0)
 			{
 				Result = OperationStatus.Success;
 				Logger.Debug("Done");
@@ -350,7 +347,7 @@ namespace Brimeto.RefMan.Model
 		}
 		private void WriteDwg(Autodesk.AutoCAD.DatabaseServices.Database acDb)
 		{
-			WriteDwg(acDb, acDb.OriginalFileVersion);
+			WriteDwg(acDb, Cfg.AutoCadVersion.ReadFromDwg ? acDb.OriginalFileVersion : Cfg.AutoCadVersion.DwgVersion);
 		}
 		private void WriteDwg(Autodesk.AutoCAD.DatabaseServices.Database acDb, DwgVersion version)
 		{
@@ -387,9 +384,7 @@ namespace Brimeto.RefMan.Model
 				}
 				catch (Autodesk.AutoCAD.Runtime.Exception ex)
 				{
-					// A failed save is reported as DwgIsNotReadable because CouldNotWriteDwg
-					// shares its value.
-					Result = OperationStatus.DwgIsNotReadable;
+					Result = OperationStatus.CouldNotWriteDwg;
 					Exception = ex;
 					Logger.Error(Exception, "[SaveAs Exception]: " + CadFileEntry.PathName + ", " + savePath);
 				}

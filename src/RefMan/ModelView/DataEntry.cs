@@ -133,7 +133,7 @@ namespace Brimeto.RefMan.ModelView
                 if (Model.Cfg.AutoCadVersion.ReadFromDwg)
                     return DwgVersions.First();
                 else
-                    return Model.Cfg.AutoCadVersion.ToString();
+                    return DwgVersions.FirstOrDefault(v => AutoCadVersion.FromString(v) == Model.Cfg.AutoCadVersion);
             }
             // The choice is written straight into the model's configuration. This property keeps
             // no copy of its own, so the getter always reflects the current Cfg value.
@@ -298,7 +298,7 @@ namespace Brimeto.RefMan.ModelView
 
             SelectBindButtonCommand = new SimpleRelayCommand(obj => Model.SelectedOperation = RefManOperation.Bind);
             SelectRenameButtonCommand = new SimpleRelayCommand(obj => Model.SelectedOperation = RefManOperation.Rename);
-            ProcessRefManOperation = new SimpleRelayCommand(obj => Model.ProcessRefManOperation());
+            ProcessRefManOperation = new RefManProcessCommand(this, obj => Model.ProcessRefManOperation());
 
             // The model handler is subscribed before ProcessQueue and DwgVersions are assigned.
             // Those assignments raise this object's own PropertyChanged, not the model's.
@@ -348,6 +348,10 @@ namespace Brimeto.RefMan.ModelView
         /// Gets the AppInfo property.
         /// </summary>
         public LeaseManager AppInfo => Model.AppInfo;
+
+        public bool OperationsAvailable => Model.OperationsAvailable;
+
+        public RefManStatus Status => Model.Status;
 
         #endregion
 

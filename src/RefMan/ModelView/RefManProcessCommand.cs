@@ -1,4 +1,3 @@
-using Brimeto.Launcher;
 using System;
 using System.ComponentModel;
 using System.Windows.Input;

@@ -11,5 +11,7 @@ namespace Brimeto.RefMan.View
         /// Builds the control from its XAML; all content is declared there.
         /// </summary>
         public AddFilesUserControl() => InitializeComponent();
+
+        private void Area_Drop(object sender, System.Windows.DragEventArgs e) => (DataContext as Brimeto.RefMan.ModelView.DataEntry)?.AddFilesDropCommand.Execute(e.Data);
     }
 }

@@ -17,7 +17,7 @@ namespace Brimeto.RefMan.View
         /// <summary>
         /// Created on first use, so the logger exists only once something logs.
         /// </summary>
-        private static Lazy<NLog.Logger> _logger = new Lazy<NLog.Logger>(NORRALINLoggerManager.ClassLogger);
+        private static Lazy<NLog.Logger> _logger = new Lazy<NLog.Logger>(CMLLoggerManager.ClassLogger);
 
         private LeaseManagerGUIHelper LeaseManagerGUIHelper;
 

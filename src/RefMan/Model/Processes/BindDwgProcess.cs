@@ -7,7 +7,7 @@ namespace Brimeto.RefMan.Model.Processes
 {
     class BindDwgProcess : DwgFileProcess
     {
-        private static Lazy<NLog.Logger> _logger = new Lazy<NLog.Logger>((Func<NLog.Logger>)Brimeto.AuthAPI.NORRALINLoggerManager.ClassLogger);
+        private static Lazy<NLog.Logger> _logger = new Lazy<NLog.Logger>((Func<NLog.Logger>)Brimeto.AuthAPI.CMLLoggerManager.ClassLogger);
         public static NLog.Logger Logger
         {
             get { return _logger.Value; }
@@ -224,7 +224,7 @@ namespace Brimeto.RefMan.Model.Processes
             foreach(var xrefKey in xrefGraphNodesToBind.Keys)
             {
                 var xrefNameLayerFilter = System.IO.Path.GetFileNameWithoutExtension(xrefKey);
-                var layStateManager = new Tools.LayerStateManager(acDb, xrefNameLayerFilter);
+                var layStateManager = new LayerStateManager(acDb, xrefNameLayerFilter);
                 // Image dictionary keys are taken before and after each bind so that images added
                 // by this xref can be told apart from ones the host already had.
                 var prevRastersKeys = GetRasterDictEntryKeys(acDb);
@@ -309,7 +309,7 @@ namespace Brimeto.RefMan.Model.Processes
                         var isLayerValid = false;
                         using (LayerTableRecord ltr = (LayerTableRecord)tAcDb.GetObject(ltrId, OpenMode.ForRead))
                         {
-                            isLayerValid = Tools.LayerStateManager.LayerIsValidAndInXref(ltr, XrefName);
+                            isLayerValid = LayerStateManager.LayerIsValidAndInXref(ltr, XrefName);
                         }
                         if (isLayerValid)
                         {

@@ -1,7 +1,4 @@
 using PropertyChanged;
-using RefMan;
-using RefMan.Model.RefMan_Config;
-using RefMan.Properties;
 using System.Collections.Generic;
 using System.IO;
 

@@ -1,5 +1,3 @@
-using RefMan;
-
 namespace Brimeto.RefMan.Model.Processes
 {
     using Autodesk.AutoCAD.DatabaseServices;

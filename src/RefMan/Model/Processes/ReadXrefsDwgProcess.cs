@@ -1,5 +1,4 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using RefMan;
 using System.Collections.Generic;
 
 namespace Brimeto.RefMan.Model.Processes

@@ -1,4 +1,3 @@
-using RefMan;
 using System;
 using System.Collections.Generic;
 

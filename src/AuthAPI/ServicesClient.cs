@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+
+namespace Brimeto.AuthAPI
+{
+    /// <summary>
+    /// JSON over HTTP to the maker's services (licence and reports). Their address is only a
+    /// setting, the environment variable BRIMETO_SERVICES_URL; without it nothing is sent.
+    /// Uses WebClient, which is in System.dll on net48 (also under Mono) and still works on net8.
+    /// </summary>
+    internal static class ServicesClient
+    {
+        internal const string UrlVariable = "BRIMETO_SERVICES_URL";
+
+        /// <summary>The configured address without its trailing slash, or null.</summary>
+        internal static string BaseUrl
+        {
+            get
+            {
+                string url = Environment.GetEnvironmentVariable(UrlVariable);
+                return string.IsNullOrWhiteSpace(url) ? null : url.Trim().TrimEnd('/');
+            }
+        }
+
+        /// <summary>
+        /// Posts json to BaseUrl + path. Never throws for a missing address, a missing server or an
+        /// error answer: StatusCode is then 0 (no answer) or the server's code, with Error set.
+        /// </summary>
+        internal static ServiceResponse Post(string path, string json, int timeoutMilliseconds)
+        {
+            string baseUrl = BaseUrl;
+            if (baseUrl == null)
+                return new ServiceResponse(0, null, "no hay dirección de servicios (" + UrlVariable + ")");
+            string url = baseUrl + path;
+#pragma warning disable SYSLIB0014 // WebClient: the one client in both net48's System.dll and net8
+            using (var client = new TimedWebClient(timeoutMilliseconds))
+#pragma warning restore SYSLIB0014
+            {
+                client.Encoding = Encoding.UTF8;
+                client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+                try
+                {
+                    return new ServiceResponse(200, client.UploadString(url, "POST", json), null);
+                }
+                catch (WebException ex) when (ex.Response is HttpWebResponse response)
+                {
+                    using (response)
+                    using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
+                    {
+                        int code = (int)response.StatusCode;
+                        return new ServiceResponse(code, reader.ReadToEnd(), "el servidor respondió " + code);
+                    }
+                }
+                catch (Exception ex) when (ex is WebException || ex is UriFormatException || ex is NotSupportedException || ex is IOException)
+                {
+                    return new ServiceResponse(0, null, ex.Message);
+                }
+            }
+        }
+
+#pragma warning disable SYSLIB0014
+        class TimedWebClient : WebClient
+        {
+            readonly int timeout;
+
+            public TimedWebClient(int timeout) { this.timeout = timeout; }
+
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                WebRequest request = base.GetWebRequest(address);
+                request.Timeout = timeout;
+                if (request is HttpWebRequest http)
+                    http.ReadWriteTimeout = timeout;
+                return request;
+            }
+        }
+#pragma warning restore SYSLIB0014
+    }
+
+    internal sealed class ServiceResponse
+    {
+        internal ServiceResponse(int statusCode, string body, string error)
+        {
+            StatusCode = statusCode;
+            Body = body;
+            Error = error;
+        }
+
+        /// <summary>HTTP status, 0 when there was no answer.</summary>
+        internal int StatusCode { get; }
+        internal string Body { get; }
+        /// <summary>Null on success (2xx).</summary>
+        internal string Error { get; }
+        internal bool Ok => Error == null;
+    }
+}
