@@ -100,6 +100,7 @@ namespace Brimeto.RefMan.Tests
                 Assert.NotNull(process.Exception);
             }
             Assert.True(Drawings.Done(entry, unknown).MaySendReport);
+            Assert.NotEqual(Status.DwgIsNotReadable, Drawings.Done(entry, noSave).Result);
 
             // Rename saves in place: a copy that cannot be made leaves the drawing untouched.
             var kept = Case("kept", WithXref);
