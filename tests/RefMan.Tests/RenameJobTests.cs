@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Windows.Threading;
 using System.IO;
 using System.Linq;
 using Brimeto.RefMan.Model;
@@ -77,6 +79,31 @@ namespace Brimeto.RefMan.Tests
             xref.MakePathRelative();
             Assert.Equal("../refs/site.dwg", xref.NewPathName);
             Assert.Equal(Path.Combine(dir, "refs", "site.dwg"), xref.ResultingPathName);
+        }
+
+        [Fact]
+        public void FoundMarkRefreshesOnTheRenameScreenAndExplorerOpensAFolderThatExists()
+        {
+            var dir = Drawings.NewFolder();
+            var host = Drawings.Write(dir, "plan.dwg", new { Blocks = new[] { new { Name = "site", Path = "refs/site.dwg" } } });
+            var entry = Drawings.Open(host);
+            var site = entry.Model.XrefEntries.Single();
+            Assert.False(site.Found);
+            Assert.Equal(dir, site.ExplorerPath);
+            var refreshed = 0;
+            site.PropertyChanged += (s, e) => refreshed += e.PropertyName == "Found" ? 1 : 0;
+            entry.SelectRenameButtonCommand.Execute(null);
+            Drawings.Write(dir, "refs/site.dwg", new { });
+
+            var frame = new DispatcherFrame();
+            var stop = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
+            stop.Tick += (s, e) => frame.Continue = false;
+            stop.Start();
+            Dispatcher.PushFrame(frame);
+
+            Assert.True(refreshed > 0);
+            Assert.True(site.Found);
+            Assert.Equal(Path.Combine(dir, "refs"), site.ExplorerPath);
         }
     }
 }

@@ -61,5 +61,13 @@ namespace Brimeto.RefMan.Tests
                 Assert.Empty(entry.Model.ProcessQueue.ToDoQueue);
             }
         }
+
+        [Fact]
+        public void RefmanCommandResolvesAssembliesFromThePluginFolder()
+        {
+            var found = App.ResolveAssembly(null, new ResolveEventArgs("Newtonsoft.Json, Version=13.0.0.0, Culture=neutral, PublicKeyToken=30ad4fe6b2a6aeed"));
+            Assert.Equal(Path.GetDirectoryName(typeof(App).Assembly.Location), Path.GetDirectoryName(found.Location));
+            Assert.Null(App.ResolveAssembly(null, new ResolveEventArgs("Brimeto.NotHere")));
+        }
     }
 }
