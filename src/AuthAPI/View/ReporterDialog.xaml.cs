@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -113,34 +112,12 @@ namespace Brimeto.AuthAPI.View
         }
 
         /// <summary>
-        /// Shows the report dialog for exception, modal, owned by owner when there is one. Safe to
-        /// call from any thread and from exception handlers: it never throws.
+        /// Shows the report dialog for exception, modal, owned by owner when there is one.
         /// </summary>
         public static void ReportException(Exception exception, Window owner)
         {
             _logger.Value.Error(exception, "Reporting an exception");
-            try
-            {
-                if (owner != null && !owner.Dispatcher.CheckAccess())
-                    owner.Dispatcher.Invoke(new Action(() => ShowReport(exception, owner)));
-                else if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA)
-                {
-                    var thread = new Thread(() =>
-                    {
-                        ShowReport(exception, null);
-                        Dispatcher.CurrentDispatcher.InvokeShutdown();
-                    });
-                    thread.SetApartmentState(ApartmentState.STA);
-                    thread.Start();
-                    thread.Join();
-                }
-                else
-                    ShowReport(exception, owner);
-            }
-            catch (Exception ex)
-            {
-                _logger.Value.Error(ex, "Could not show the report dialog");
-            }
+            ShowReport(exception, owner);
         }
 
         static void ShowReport(Exception exception, Window owner)
