@@ -26,13 +26,13 @@ namespace Brimeto.AuthAPI
 
         /// <summary>
         /// Posts json to BaseUrl + path. Never throws for a missing address, a missing server or an
-        /// error answer: StatusCode is then 0 (no answer) or the server's code, with Error set.
+        /// error answer: Error then says why.
         /// </summary>
         internal static ServiceResponse Post(string path, string json, int timeoutMilliseconds)
         {
             string baseUrl = BaseUrl;
             if (baseUrl == null)
-                return new ServiceResponse(0, null, "no hay dirección de servicios (" + UrlVariable + ")");
+                return new ServiceResponse(null, "no hay dirección de servicios (" + UrlVariable + ")");
             string url = baseUrl + path;
 #pragma warning disable SYSLIB0014 // WebClient: the one client in both net48's System.dll and net8
             using (var client = new TimedWebClient(timeoutMilliseconds))
@@ -42,7 +42,7 @@ namespace Brimeto.AuthAPI
                 client.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                 try
                 {
-                    return new ServiceResponse(200, client.UploadString(url, "POST", json), null);
+                    return new ServiceResponse(client.UploadString(url, "POST", json), null);
                 }
                 catch (WebException ex) when (ex.Response is HttpWebResponse response)
                 {
@@ -50,12 +50,12 @@ namespace Brimeto.AuthAPI
                     using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
                     {
                         int code = (int)response.StatusCode;
-                        return new ServiceResponse(code, reader.ReadToEnd(), "el servidor respondió " + code);
+                        return new ServiceResponse(reader.ReadToEnd(), "el servidor respondió " + code);
                     }
                 }
                 catch (Exception ex) when (ex is WebException || ex is UriFormatException || ex is NotSupportedException || ex is IOException)
                 {
-                    return new ServiceResponse(0, null, ex.Message);
+                    return new ServiceResponse(null, ex.Message);
                 }
             }
         }
@@ -81,15 +81,12 @@ namespace Brimeto.AuthAPI
 
     internal sealed class ServiceResponse
     {
-        internal ServiceResponse(int statusCode, string body, string error)
+        internal ServiceResponse(string body, string error)
         {
-            StatusCode = statusCode;
             Body = body;
             Error = error;
         }
 
-        /// <summary>HTTP status, 0 when there was no answer.</summary>
-        internal int StatusCode { get; }
         internal string Body { get; }
         /// <summary>Null on success (2xx).</summary>
         internal string Error { get; }

@@ -125,15 +125,7 @@ namespace Brimeto.AuthAPI.View
                 return false;
             ErrorText = null;
             State = ReportFlowState.Processing;
-            ServiceResponse response;
-            try
-            {
-                response = ServicesClient.Post("/report", ToJson(), TimeoutMilliseconds);
-            }
-            catch (Exception ex)
-            {
-                response = new ServiceResponse(0, null, ex.Message);
-            }
+            ServiceResponse response = ServicesClient.Post("/report", ToJson(), TimeoutMilliseconds);
             if (!response.Ok)
             {
                 _logger.Value.Warn("Report for {0} not sent: {1}", Product, response.Error);

@@ -25,11 +25,9 @@ namespace AcadHost
 {
     static class Program
     {
-        // A step still running after this (say a window waiting for its user) is left behind.
-        static readonly TimeSpan StepTimeout = TimeSpan.FromSeconds(30);
-
         static int _errors;
 
+        [STAThread]
         static int Main(string[] args)
         {
             int separator = Array.IndexOf(args, "--");
@@ -44,7 +42,7 @@ namespace AcadHost
 
             int exitCode = Run(Path.GetFullPath(hostArgs[0]), hostArgs.Skip(1).ToArray());
             Console.Out.Flush();
-            // Threads the plug-in left running (or a step left behind) do not keep the host alive.
+            // Threads the plug-in left running do not keep the host alive.
             Environment.Exit(exitCode);
             return exitCode;
         }
@@ -173,23 +171,13 @@ namespace AcadHost
         static void Step(string what, ThreadStart action)
         {
             Say(what);
-            Exception error = null;
-            Thread thread = new Thread(() =>
+            try
             {
-                try { action(); }
-                catch (Exception ex) { error = ex; }
-            });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!thread.Join(StepTimeout))
-            {
-                Say("error: " + what + ": still running after " + StepTimeout.TotalSeconds + " s, left behind");
-                _errors++;
+                action();
             }
-            else if (error != null)
+            catch (Exception ex)
             {
-                Say("error: " + what + ": " + Describe(error));
+                Say("error: " + what + ": " + Describe(ex));
                 _errors++;
             }
         }
