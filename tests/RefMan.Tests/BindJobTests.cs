@@ -14,7 +14,8 @@ namespace Brimeto.RefMan.Tests
 
         /// <summary>
         /// A host with xref A (layers WALLS and DOORS, WALLS's colour overridden in the host, an
-        /// image and a shape font of its own), xref B, an image, its own DOORS and an unused layer.
+        /// image and a shape font of its own), xref B, xref C by its absolute path with an image
+        /// beside it rather than at its saved path, an image, its own DOORS and an unused layer.
         /// </summary>
         private static (DataEntry, string) OpenHost(bool insertMode = true, bool purge = true, string version = null)
         {
@@ -30,12 +31,14 @@ namespace Brimeto.RefMan.Tests
                 Images = new Dictionary<string, object> { ["a"] = new { Source = "a.png" } },
             });
             Drawings.Write(dir, "B.dwg", new { Layers = new[] { new { Name = "FURNITURE" } } });
+            var c = Drawings.Write(dir, Path.Combine("refs", "C.dwg"), new { Images = new Dictionary<string, object> { ["c"] = new { Source = Path.Combine("img", "c.png") } } });
+            File.WriteAllText(Path.Combine(dir, "refs", "c.png"), "c.png");
             var host = Drawings.Write(dir, "host.dwg", new
             {
                 Version = "AC1024",
                 Layers = new object[] { new { Name = "A|WALLS", Color = 1, Overrides = new[] { (int)XrefProp.Color } }, new { Name = "DOORS", Color = 5 }, new { Name = "UNUSED" } },
-                Blocks = new[] { new { Name = "A", Path = "A.dwg" }, new { Name = "B", Path = "B.dwg" } },
-                Inserts = new[] { new { Block = "A", Layer = "0" }, new { Block = "B", Layer = "0" } },
+                Blocks = new[] { new { Name = "A", Path = "A.dwg" }, new { Name = "B", Path = "B.dwg" }, new { Name = "C", Path = c } },
+                Inserts = new[] { new { Block = "A", Layer = "0" }, new { Block = "B", Layer = "0" }, new { Block = "C", Layer = "0" } },
                 Entities = new[] { new { Layer = "DOORS" } },
                 Images = new Dictionary<string, object> { ["logo"] = new { Source = "logo.png" } },
             });
@@ -98,6 +101,7 @@ namespace Brimeto.RefMan.Tests
             Assert.NotNull(Drawings.Layer(bound, "A$0$DOORS"));
             Assert.Equal(5, (int)Drawings.Layer(bound, "DOORS")["Color"]);
             Assert.NotNull(Drawings.Layer(bound, "UNUSED"));
+            Assert.True(File.Exists(Path.Combine(BindFolder, "c.png")));
         }
 
         [Fact]

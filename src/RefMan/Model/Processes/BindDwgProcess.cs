@@ -272,9 +272,8 @@ namespace Brimeto.RefMan.Model.Processes
                             // attributed to the last xref that added it.
                             if (nestedRasters.ContainsKey(prk))
                                 nestedRasters.Remove(prk);
-                            // The value is the xref's file name without extension, which is later
-                            // looked up as a file name in the xref data.
-                            nestedRasters.Add(prk, xrefNameLayerFilter);
+                            // The value is the xref's file name, later looked up in the xref data.
+                            nestedRasters.Add(prk, xrefKey);
                         }
                     }
                 }
