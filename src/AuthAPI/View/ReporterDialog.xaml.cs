@@ -117,11 +117,6 @@ namespace Brimeto.AuthAPI.View
         public static void ReportException(Exception exception, Window owner)
         {
             _logger.Value.Error(exception, "Reporting an exception");
-            ShowReport(exception, owner);
-        }
-
-        static void ShowReport(Exception exception, Window owner)
-        {
             try
             {
                 Assembly assembly = typeof(ReporterDialog).Assembly;
