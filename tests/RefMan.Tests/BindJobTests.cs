@@ -13,9 +13,10 @@ namespace Brimeto.RefMan.Tests
         private static string dir;
 
         /// <summary>
-        /// A host with xref A (layers WALLS and DOORS, WALLS's colour overridden in the host, an
-        /// image and a shape font of its own), xref B, xref C by its absolute path with an image
-        /// beside it rather than at its saved path, an image, its own DOORS and an unused layer.
+        /// A host with xref A.dwg attached as block PLAN (layers WALLS and DOORS, WALLS's colour
+        /// overridden in the host, an image and a shape font of its own), xref B, xref C by its
+        /// absolute path with an image beside it rather than at its saved path, an image, its own
+        /// DOORS, an unused layer and a linetype of A's name with more dashes.
         /// </summary>
         private static (DataEntry, string) OpenHost(bool insertMode = true, bool purge = true, string version = null)
         {
@@ -36,9 +37,10 @@ namespace Brimeto.RefMan.Tests
             var host = Drawings.Write(dir, "host.dwg", new
             {
                 Version = "AC1024",
-                Layers = new object[] { new { Name = "A|WALLS", Color = 1, Overrides = new[] { (int)XrefProp.Color } }, new { Name = "DOORS", Color = 5 }, new { Name = "UNUSED" } },
-                Blocks = new[] { new { Name = "A", Path = "A.dwg" }, new { Name = "B", Path = "B.dwg" }, new { Name = "C", Path = c } },
-                Inserts = new[] { new { Block = "A", Layer = "0" }, new { Block = "B", Layer = "0" }, new { Block = "C", Layer = "0" } },
+                Layers = new object[] { new { Name = "PLAN|WALLS", Color = 1, Overrides = new[] { (int)XrefProp.Color } }, new { Name = "DOORS", Color = 5 }, new { Name = "UNUSED" } },
+                Linetypes = new[] { new { Name = "SHAPED", ShapeStyles = new string[] { null, null } } },
+                Blocks = new[] { new { Name = "PLAN", Path = "A.dwg" }, new { Name = "B", Path = "B.dwg" }, new { Name = "C", Path = c } },
+                Inserts = new[] { new { Block = "PLAN", Layer = "0" }, new { Block = "B", Layer = "0" }, new { Block = "C", Layer = "0" } },
                 Entities = new[] { new { Layer = "DOORS" } },
                 Images = new Dictionary<string, object> { ["logo"] = new { Source = "logo.png" } },
             });
@@ -75,7 +77,7 @@ namespace Brimeto.RefMan.Tests
             var bound = Drawings.Read(Path.Combine(BindFolder, "host.dwg"));
             Assert.Equal("AC1018", (string)bound["Version"]);
             Assert.Null(bound["Blocks"].FirstOrDefault(b => (string)b["Path"] != null && (string)b["Path"] != ""));
-            Assert.NotNull(Drawings.Block(bound, "A"));
+            Assert.NotNull(Drawings.Block(bound, "PLAN"));
             Assert.Null(Drawings.Block(bound, "B"));
             Assert.DoesNotContain(bound["Inserts"], i => (string)i["Block"] == "B");
             Assert.Equal(1, (int)Drawings.Layer(bound, "WALLS")["Color"]);
@@ -96,9 +98,9 @@ namespace Brimeto.RefMan.Tests
             Assert.Equal(Status.Success, Drawings.Done(entry, host).Result);
             var bound = Drawings.Read(Path.Combine(BindFolder, "host.dwg"));
             Assert.Equal("AC1024", (string)bound["Version"]);
-            Assert.NotNull(Drawings.Layer(bound, "A$0$WALLS"));
-            Assert.Equal(1, (int)Drawings.Layer(bound, "A$0$WALLS")["Color"]);
-            Assert.NotNull(Drawings.Layer(bound, "A$0$DOORS"));
+            Assert.NotNull(Drawings.Layer(bound, "PLAN$0$WALLS"));
+            Assert.Equal(1, (int)Drawings.Layer(bound, "PLAN$0$WALLS")["Color"]);
+            Assert.NotNull(Drawings.Layer(bound, "PLAN$0$DOORS"));
             Assert.Equal(5, (int)Drawings.Layer(bound, "DOORS")["Color"]);
             Assert.NotNull(Drawings.Layer(bound, "UNUSED"));
             Assert.True(File.Exists(Path.Combine(BindFolder, "c.png")));
@@ -117,6 +119,15 @@ namespace Brimeto.RefMan.Tests
             Assert.Equal(Status.Success, Drawings.Done(entry, plain).Result);
             Assert.NotNull(Drawings.Layer(Drawings.Read(Path.Combine(target, "plain.dwg")), "NOTES"));
             Assert.False(Directory.Exists(Path.Combine(folder, "_RefMan_bind")));
+
+            // The drawing's own folder, in other letter case, gets a renamed copy, not the original.
+            var before = File.ReadAllText(plain);
+            entry = Drawings.Open(plain);
+            entry.Model.Cfg.BindTargetPath = folder.ToUpperInvariant();
+            Drawings.Run(entry, RefManOperation.Bind);
+            Assert.Equal(Status.Success, Drawings.Done(entry, plain).Result);
+            Assert.Equal(before, File.ReadAllText(plain));
+            Assert.True(File.Exists(Path.ChangeExtension(plain, ".RefMan.Bind.dwg")));
         }
     }
 }

@@ -72,6 +72,13 @@ namespace Brimeto.RefMan.Tests
             entry.SelectRenameButtonCommand.Execute(null);
             Assert.Equal("Visible", entry.RenameOperationScreenVisibility);
             Assert.Equal("Collapsed", entry.BindOperationScreenVisibility);
+
+            // A failed read, retried once the drawing is there, lists the drawing and its references.
+            Drawings.Write(dir, "missing.dwg", new { Blocks = new[] { new { Name = "later", Path = "later.dwg" } } });
+            OneThread.Run(() => entry.RetryCadFileProcess.Execute(absent));
+            Assert.Equal(Status.Success, absent.Result);
+            Assert.Equal(new[] { a, b, c, missing }, entry.Model.FilesToEdit.Select(f => f.PathName));
+            Assert.Contains(xrefs, x => x.FileName == "later.dwg");
         }
 
         [Fact]

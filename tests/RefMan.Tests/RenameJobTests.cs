@@ -23,7 +23,7 @@ namespace Brimeto.RefMan.Tests
                 File.WriteAllText(Path.Combine(dir, name), name);
             var host = Drawings.Write(dir, "plan.dwg", new
             {
-                Layers = new[] { new { Name = "site|WALLS", Color = 1, Overrides = new[] { (int)XrefProp.Color } } },
+                Layers = new[] { new { Name = "site|WALLS", Color = 1, IsFrozen = true, Overrides = new[] { (int)XrefProp.Color, (int)XrefProp.Freeze } } },
                 Blocks = new[] { new { Name = "site", Path = "old/site.dwg" }, new { Name = "keep", Path = "keep.dwg" }, new { Name = "other", Path = "other.dwg" } },
                 Inserts = new[] { new { Block = "site", Layer = "0" }, new { Block = "keep", Layer = "0" }, new { Block = "other", Layer = "0" } },
                 Images = new Dictionary<string, object> { ["logo"] = new { Source = "old/logo.png" } },
@@ -60,6 +60,7 @@ namespace Brimeto.RefMan.Tests
             Assert.Null(Drawings.Block(saved, "other"));
             Assert.Equal("keep.dwg", (string)Drawings.Block(saved, "keep")["Path"]);
             Assert.Equal(1, (int)Drawings.Layer(saved, "site2|WALLS")["Color"]);
+            Assert.True((bool)Drawings.Layer(saved, "site2|WALLS")["IsFrozen"]);
             Assert.Null(Drawings.Layer(saved, "site|WALLS"));
             Assert.Equal("new/logo2.png", (string)saved["Images"]["logo2"]["Source"]);
             Assert.Null(saved["Images"]["logo"]);

@@ -201,6 +201,7 @@ namespace Brimeto.RefMan.Model
 			ChangeToNextState();
 			if (DoneWorking)
 			{
+				Working = false;
 				return;
 			}
 			try
@@ -211,10 +212,12 @@ namespace Brimeto.RefMan.Model
 				// steps only read it.
 				using (global::Autodesk.AutoCAD.DatabaseServices.Database dwg = LoadDwg(Operations.HasFlag(CadFileOperations.Write)))
 				{
-					// LoadDwg has already set Result and Exception; Working stays true on this
-					// path.
+					// LoadDwg has already set Result and Exception.
 					if (dwg == null)
+					{
+						Working = false;
 						return;
+					}
 					// Each step moves to the next state, so one pass runs every requested
 					// operation in order against the same open drawing.
 					if (CurrentOperation == CadFileOperations.Read)
@@ -259,6 +262,7 @@ namespace Brimeto.RefMan.Model
 				Logger.Error(ex, "[Unknown Exception]");
 				this.Exception = ex;
 				Result = OperationStatus.UnknownError;
+				Working = false;
 				return;
 			}
 			// A failure that WriteDwg set during the pass stays the Result.
@@ -311,6 +315,7 @@ namespace Brimeto.RefMan.Model
 						Result = OperationStatus.CouldNotCreateBak;
 						Exception = ex;
 						Logger.Error(Exception, $"[CreateBak Exception] {CadFileEntry.PathName}");
+						dwg.Dispose();
 						return null;
 					}
 				}
@@ -323,6 +328,7 @@ namespace Brimeto.RefMan.Model
 					Result = OperationStatus.DwgIsOpen;
 					Exception = ex;
 					Logger.Error(Exception, "[LoadDwg Exception]: " + CadFileEntry.PathName);
+					dwg.Dispose();
 					return null;
 				}
 			}
@@ -337,6 +343,7 @@ namespace Brimeto.RefMan.Model
 					Result = OperationStatus.DwgIsNotReadable;
 					Exception = ex;
 					Logger.Error(Exception, "[LoadDwg Exception]: " + CadFileEntry.PathName);
+					dwg.Dispose();
 					return null;
 				}
 			}

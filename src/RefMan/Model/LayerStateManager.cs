@@ -519,6 +519,7 @@ namespace Brimeto.RefMan.Model
             if (IsLineWeightOverridden) { ltr.LineWeight = LineWeight; XrefOverride.IsLineWeightOverridden = IsLineWeightOverridden; }
             // The stored value is the inverse of IsOff, so it is inverted again here.
             if (IsOnOverridden) { ltr.IsOff = !IsOn; XrefOverride.IsOnOverridden = IsOnOverridden; }
+            if (IsFrozenOverridden) { ltr.IsFrozen = IsFrozen; XrefOverride.IsFrozenOverridden = IsFrozenOverridden; }
             if (IsLockedOverridden) { ltr.IsLocked = IsLocked; XrefOverride.IsLockedOverridden = IsLockedOverridden; }
             if (IsPlottableOverridden) { ltr.IsPlottable = IsPlottable; XrefOverride.IsPlottableOverridden = IsPlottableOverridden; }
             if (IsFrozenNewVPOverridden) { ltr.ViewportVisibilityDefault = IsFrozenNewVP; XrefOverride.IsFrozenNewVPOverridden = IsFrozenNewVPOverridden; }

@@ -56,17 +56,20 @@ namespace Brimeto.RefMan.Model
                         Dispatcher dispatcher = dispatcherObject.Dispatcher;
                         if (dispatcher != null && !dispatcher.CheckAccess())
                         {
+                            bool invoked = false;
                             try
                             {
                                 // Synchronous, so the collection does not change again before this
                                 // subscriber has seen the event; DataBind priority matches WPF
                                 // binding updates.
-                                dispatcher.Invoke(DispatcherPriority.DataBind, handler, this, e);
+                                dispatcher.Invoke(DispatcherPriority.DataBind, new Action(() => { invoked = true; handler(this, e); }));
                                 // Have to continue to next loop iteration
                                 continue;
                             }
                             catch (Exception)
                             {
+                                // A handler that ran and threw is not called again, like the direct call below.
+                                if (invoked) continue;
                                 // if the dispatcher can't do our bidding, we'll try and call the handler in our default way.
                             }
                         }

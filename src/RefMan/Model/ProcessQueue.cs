@@ -106,8 +106,8 @@ namespace Brimeto.RefMan.Model
         }
 
         /// <summary>
-        /// Every change, including the removal in DoneProcessing, tries to start the next process,
-        /// so the queue drains one item at a time without a loop.
+        /// Every change tries to start the next process, and DoneProcessing tries again once the
+        /// finished one is no longer current, so the queue drains one item at a time without a loop.
         /// </summary>
         private void ToDoQueue_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -154,17 +154,20 @@ namespace Brimeto.RefMan.Model
                 // Unsubscribed so a finished process no longer forwards notifications as if it
                 // were current.
                 process.PropertyChanged -= CurrentProcess_PropertyChanged;
-                CurrentProcess = null;
                 // log errors
                 if (t.IsCanceled || t.IsFaulted)
                     Logger.Error(t.Exception, $"File process '{process.CadFileEntry.FileName}' failed");
-                // place in DoneQueue
-                if (!DoneQueue.Contains(process))
-                    DoneQueue.Add(process);
-                // remove the process from the ToDoQueue
+                // place in DoneQueue; a retried process already there is added again, so its
+                // results are collected again
+                DoneQueue.Remove(process);
+                DoneQueue.Add(process);
+                // remove the process from the ToDoQueue while it is still current, so that no
+                // process start in between picks it up again
                 if (ToDoQueue.Contains(process))
                     ToDoQueue.Remove(process);
-                // proceed with next process (not needed, ToDoQueue.CollectionChanged will fire)
+                CurrentProcess = null;
+                // proceed with next process
+                ProcessNext();
             }
         }
     }

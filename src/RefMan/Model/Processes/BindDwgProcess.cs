@@ -113,7 +113,7 @@ namespace Brimeto.RefMan.Model.Processes
                             if (!System.IO.File.Exists(xrefFullPath2Search) && NestedRasters.ContainsKey(dictEntry.Key))
                             {
                                 var nestedXrefEntry = xrefDataMng.GetXrefEntryFromFileName(NestedRasters[dictEntry.Key]);
-                                xrefFullPath2Search = System.IO.Path.GetFullPath(System.IO.Path.Combine(nestedXrefEntry.DirectoryName, xrefFullPath2Search));
+                                xrefFullPath2Search = System.IO.Path.GetFullPath(System.IO.Path.Combine(nestedXrefEntry.DirectoryName, xrefEntryKey.PathName));
                             }
                         }
 
@@ -146,11 +146,10 @@ namespace Brimeto.RefMan.Model.Processes
                             {
                                 System.IO.File.Copy(xrefFullPath2Search, targetRasterFullPath, true);
                             }
-                            catch { }
+                            catch (Exception ex) { Logger.Error(ex, "Couldn't copy raster ref."); continue; }
 
-                            // The definition is repointed even when the copy above failed
-                            // silently; Load then fails and is only logged, leaving the path set
-                            // to the target.
+                            // The definition is repointed only once the copy is there; a failed
+                            // Load is only logged, leaving the path set to the target.
                             rasterImgDef.UpgradeOpen();
                             try
                             {
@@ -223,7 +222,10 @@ namespace Brimeto.RefMan.Model.Processes
 
             foreach(var xrefKey in xrefGraphNodesToBind.Keys)
             {
-                var xrefNameLayerFilter = System.IO.Path.GetFileNameWithoutExtension(xrefKey);
+                // Xref layers are prefixed with the block name, which may differ from the file name.
+                string xrefNameLayerFilter;
+                using (var tr = acDb.TransactionManager.StartTransaction())
+                    xrefNameLayerFilter = ((BlockTableRecord)tr.GetObject(xrefGraphNodesToBind[xrefKey], OpenMode.ForRead)).Name;
                 var layStateManager = new LayerStateManager(acDb, xrefNameLayerFilter);
                 // Image dictionary keys are taken before and after each bind so that images added
                 // by this xref can be told apart from ones the host already had.
@@ -505,7 +507,9 @@ namespace Brimeto.RefMan.Model.Processes
                     {
                         // Throws when no linetype has the stored name after the bind.
                         var linerec = (LinetypeTableRecord)tAcDb.GetObject(linTable[Linetype], OpenMode.ForWrite);
-                        for (int i = 0; i < linerec.NumDashes; i++)
+                        // Only the dashes the stored linetype had are set; an existing linetype of
+                        // the same name may have more.
+                        for (int i = 0; i < linerec.NumDashes && i < LinetypeShapeStyleName.Count; i++)
                         {
                             var objId = linerec.ShapeStyleAt(i);
                             ObjectId tstrId;

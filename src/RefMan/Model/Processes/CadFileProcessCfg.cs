@@ -120,9 +120,10 @@ namespace Brimeto.RefMan.Model.Processes
             if (System.IO.Path.IsPathRooted(BindTargetPath))
             {
                 var bindPath = Path.Combine(BindTargetPath, CadFileEntry.FileName);
-                // When the combined path equals the source, the extension is changed so the bind
-                // never overwrites the original, e.g. C:\a\x.dwg becomes C:\a\x.RefMan.Bind.dwg.
-                if (bindPath == CadFileEntry.PathName)
+                // When the combined path is the source, in any letter case or spelling, the
+                // extension is changed so the bind never overwrites the original, e.g. C:\a\x.dwg
+                // becomes C:\a\x.RefMan.Bind.dwg.
+                if (string.Equals(Path.GetFullPath(bindPath), Path.GetFullPath(CadFileEntry.PathName), System.StringComparison.OrdinalIgnoreCase))
                 {
                     bindPath = Path.ChangeExtension(bindPath, ".RefMan.Bind.dwg");
                 }
