@@ -48,7 +48,6 @@ namespace Brimeto.RefMan.Model
                 if (strParts.Count() == 2)
                 {
                     var nameXref = strParts[0];
-                    var nameLay = strParts[1];
 
                     if (string.Equals(nameXref.ToUpperInvariant(), XrefName.ToUpperInvariant()))
                         return true;
@@ -108,15 +107,12 @@ namespace Brimeto.RefMan.Model
             if (strParts.Count() != 2)
                 return null;
 
-            var oldXrefName = strParts[0];
             var LayerName = strParts[1];
 
 
 
             // Only the old layer name's second part is kept; the first part is discarded.
-            var NewLayName = string.Format("{0}|{1}", NewXrefName, LayerName);
-
-            return NewLayName;
+            return string.Format("{0}|{1}", NewXrefName, LayerName);
         }
 
         public void RenameXref(string NewXrefName)
@@ -170,10 +166,10 @@ namespace Brimeto.RefMan.Model
 
                     // Only the "$0$" suffix is tried. If binding produced a different number, no
                     // layer is found and null is returned.
-                    var vdxLayName = string.Format(BindInsertMode ? "{1}" : "{0}$0${1}", xrefName, LayerName);
+                    var boundLayName = string.Format(BindInsertMode ? "{1}" : "{0}$0${1}", xrefName, LayerName);
 
-                    if (acLayTbl.Has(vdxLayName))
-                        return vdxLayName;
+                    if (acLayTbl.Has(boundLayName))
+                        return boundLayName;
                     return null;
                 }
             }
@@ -399,7 +395,7 @@ namespace Brimeto.RefMan.Model
 
 
 
-            var ret = new SpecificLayerOverrides
+            return new SpecificLayerOverrides
             {
                 LayerName = ltr.Name,
                 ViewPortId = vp.ObjectId,
@@ -422,9 +418,6 @@ namespace Brimeto.RefMan.Model
                 IsFrozen = vp.IsLayerFrozenInViewport(ltr.ObjectId),
                 IsFrozenOverridden = vp.IsLayerFrozenInViewport(ltr.ObjectId),
             };
-
-
-            return ret;
         }
 
         /// <summary>
@@ -457,50 +450,47 @@ namespace Brimeto.RefMan.Model
         internal static SpecificLayerOverrides GetLayerModelOverrides(LayerTableRecord ltr)
         {
 
-            var XrefOverride = new XrefOverride { Id = ltr.Id };
+            var xrefOverride = new XrefOverride { Id = ltr.Id };
 
-            var ret = new SpecificLayerOverrides
+            return new SpecificLayerOverrides
             {
                 LayerName = ltr.Name,
 
                 Color = ltr.Color,
-                IsColorOverridden = XrefOverride.IsColorOverridden,
+                IsColorOverridden = xrefOverride.IsColorOverridden,
 
                 Transparency = ltr.Transparency,
-                IsTransparencyOverridden = XrefOverride.IsTransparencyOverridden,
+                IsTransparencyOverridden = xrefOverride.IsTransparencyOverridden,
 
                 PlotStyleNameId = ltr.PlotStyleNameId,
-                IsPlotStyleOverridden = XrefOverride.IsPlotStyleOverridden,
+                IsPlotStyleOverridden = xrefOverride.IsPlotStyleOverridden,
 
                 LineWeight = ltr.LineWeight,
-                IsLineWeightOverridden = XrefOverride.IsLineWeightOverridden,
+                IsLineWeightOverridden = xrefOverride.IsLineWeightOverridden,
 
                 LinetypeObjectId = ltr.LinetypeObjectId,
-                IsLinetypeOverridden = XrefOverride.IsLinetypeOverridden,
+                IsLinetypeOverridden = xrefOverride.IsLinetypeOverridden,
 
                 IsFrozen = ltr.IsFrozen,
-                IsFrozenOverridden = XrefOverride.IsFrozenOverridden,
+                IsFrozenOverridden = xrefOverride.IsFrozenOverridden,
 
                 IsOn = !ltr.IsOff,
-                IsOnOverridden = XrefOverride.IsOnOverridden,
+                IsOnOverridden = xrefOverride.IsOnOverridden,
 
                 IsLocked = ltr.IsLocked,
-                IsLockedOverridden = XrefOverride.IsLockedOverridden,
+                IsLockedOverridden = xrefOverride.IsLockedOverridden,
 
                 IsPlottable = ltr.IsPlottable,
-                IsPlottableOverridden = XrefOverride.IsPlottableOverridden,
+                IsPlottableOverridden = xrefOverride.IsPlottableOverridden,
 
                 IsFrozenNewVP = ltr.ViewportVisibilityDefault,
-                IsFrozenNewVPOverridden = XrefOverride.IsFrozenNewVPOverridden,
+                IsFrozenNewVPOverridden = xrefOverride.IsFrozenNewVPOverridden,
 
                 Description = ltr.Description,
 
-                IsDescriptionOverridden = XrefOverride.IsDescriptionOverridden,
+                IsDescriptionOverridden = xrefOverride.IsDescriptionOverridden,
 
             };
-
-
-            return ret;
         }
 
         internal void SetModelVisualOverrides(Transaction acTrans, ObjectId layerId)
@@ -509,21 +499,21 @@ namespace Brimeto.RefMan.Model
 
             // The overridden flags are written to XrefOverride only for properties that are
             // reapplied. Flags that are false are left as the layer already has them.
-            var XrefOverride = new XrefOverride { Id = ltr.Id };
+            var xrefOverride = new XrefOverride { Id = ltr.Id };
 
 
-            if (IsColorOverridden) { ltr.Color = Color; XrefOverride.IsColorOverridden = IsColorOverridden; }
-            if (IsTransparencyOverridden) { ltr.Transparency = Transparency; XrefOverride.IsTransparencyOverridden = IsTransparencyOverridden; }
-            if (IsPlotStyleOverridden) { ltr.PlotStyleNameId = PlotStyleNameId; XrefOverride.IsPlotStyleOverridden = IsPlotStyleOverridden; }
-            if (IsLinetypeOverridden) { ltr.LinetypeObjectId = LinetypeObjectId; XrefOverride.IsLinetypeOverridden = IsLinetypeOverridden; }
-            if (IsLineWeightOverridden) { ltr.LineWeight = LineWeight; XrefOverride.IsLineWeightOverridden = IsLineWeightOverridden; }
+            if (IsColorOverridden) { ltr.Color = Color; xrefOverride.IsColorOverridden = IsColorOverridden; }
+            if (IsTransparencyOverridden) { ltr.Transparency = Transparency; xrefOverride.IsTransparencyOverridden = IsTransparencyOverridden; }
+            if (IsPlotStyleOverridden) { ltr.PlotStyleNameId = PlotStyleNameId; xrefOverride.IsPlotStyleOverridden = IsPlotStyleOverridden; }
+            if (IsLinetypeOverridden) { ltr.LinetypeObjectId = LinetypeObjectId; xrefOverride.IsLinetypeOverridden = IsLinetypeOverridden; }
+            if (IsLineWeightOverridden) { ltr.LineWeight = LineWeight; xrefOverride.IsLineWeightOverridden = IsLineWeightOverridden; }
             // The stored value is the inverse of IsOff, so it is inverted again here.
-            if (IsOnOverridden) { ltr.IsOff = !IsOn; XrefOverride.IsOnOverridden = IsOnOverridden; }
-            if (IsFrozenOverridden) { ltr.IsFrozen = IsFrozen; XrefOverride.IsFrozenOverridden = IsFrozenOverridden; }
-            if (IsLockedOverridden) { ltr.IsLocked = IsLocked; XrefOverride.IsLockedOverridden = IsLockedOverridden; }
-            if (IsPlottableOverridden) { ltr.IsPlottable = IsPlottable; XrefOverride.IsPlottableOverridden = IsPlottableOverridden; }
-            if (IsFrozenNewVPOverridden) { ltr.ViewportVisibilityDefault = IsFrozenNewVP; XrefOverride.IsFrozenNewVPOverridden = IsFrozenNewVPOverridden; }
-            if (IsDescriptionOverridden) { ltr.Description = Description; XrefOverride.IsDescriptionOverridden = IsDescriptionOverridden; }
+            if (IsOnOverridden) { ltr.IsOff = !IsOn; xrefOverride.IsOnOverridden = IsOnOverridden; }
+            if (IsFrozenOverridden) { ltr.IsFrozen = IsFrozen; xrefOverride.IsFrozenOverridden = IsFrozenOverridden; }
+            if (IsLockedOverridden) { ltr.IsLocked = IsLocked; xrefOverride.IsLockedOverridden = IsLockedOverridden; }
+            if (IsPlottableOverridden) { ltr.IsPlottable = IsPlottable; xrefOverride.IsPlottableOverridden = IsPlottableOverridden; }
+            if (IsFrozenNewVPOverridden) { ltr.ViewportVisibilityDefault = IsFrozenNewVP; xrefOverride.IsFrozenNewVPOverridden = IsFrozenNewVPOverridden; }
+            if (IsDescriptionOverridden) { ltr.Description = Description; xrefOverride.IsDescriptionOverridden = IsDescriptionOverridden; }
         }
 
 
@@ -591,7 +581,7 @@ namespace Brimeto.RefMan.Model
 
 
 
-        #region NutzMiSchergn
+        #region Derived flags
 
         /// <summary>
         /// This uses the non-short-circuit "|" on bools. The result is the same as "||", because

@@ -14,25 +14,25 @@ namespace Brimeto.RefMan.Model
         /// <summary>
         /// The XrefProp value is passed as its integer code.
         /// </summary>
-        bool O(XrefProp prop) => LayerUtilities.IsXrefLayerPropertyOverridden(Id, (int)prop);
-        void S(XrefProp prop, bool v)
+        bool IsOverridden(XrefProp prop) => LayerUtilities.IsXrefLayerPropertyOverridden(Id, (int)prop);
+        void SetOverridden(XrefProp prop, bool overridden)
         {
             // True adds the override and false removes it, so assigning the current value has no
             // visible effect.
-            if (v) LayerUtilities.addXRefLayerOverride(Id, (int)prop);
+            if (overridden) LayerUtilities.addXRefLayerOverride(Id, (int)prop);
             else LayerUtilities.removeXRefLayerOverride(Id, (int)prop);
         }
 
-        internal bool IsOnOverridden { get => O(XrefProp.On); set => S(XrefProp.On, value); }
-        internal bool IsFrozenOverridden { get => O(XrefProp.Freeze); set => S(XrefProp.Freeze, value); }
-        internal bool IsLockedOverridden { get => O(XrefProp.Lock); set => S(XrefProp.Lock, value); }
-        internal bool IsPlottableOverridden { get => O(XrefProp.Plot); set => S(XrefProp.Plot, value); }
-        internal bool IsColorOverridden { get => O(XrefProp.Color); set => S(XrefProp.Color, value); }
-        internal bool IsLinetypeOverridden { get => O(XrefProp.Linetype); set => S(XrefProp.Linetype, value); }
-        internal bool IsLineWeightOverridden { get => O(XrefProp.Lineweight); set => S(XrefProp.Lineweight, value); }
-        internal bool IsTransparencyOverridden { get => O(XrefProp.Transparency); set => S(XrefProp.Transparency, value); }
-        internal bool IsPlotStyleOverridden { get => O(XrefProp.PlotStyle); set => S(XrefProp.PlotStyle, value); }
-        internal bool IsFrozenNewVPOverridden { get => O(XrefProp.NewVPFreeze); set => S(XrefProp.NewVPFreeze, value); }
-        internal bool IsDescriptionOverridden { get => O(XrefProp.Description); set => S(XrefProp.Description, value); }
+        internal bool IsOnOverridden { get => IsOverridden(XrefProp.On); set => SetOverridden(XrefProp.On, value); }
+        internal bool IsFrozenOverridden { get => IsOverridden(XrefProp.Freeze); set => SetOverridden(XrefProp.Freeze, value); }
+        internal bool IsLockedOverridden { get => IsOverridden(XrefProp.Lock); set => SetOverridden(XrefProp.Lock, value); }
+        internal bool IsPlottableOverridden { get => IsOverridden(XrefProp.Plot); set => SetOverridden(XrefProp.Plot, value); }
+        internal bool IsColorOverridden { get => IsOverridden(XrefProp.Color); set => SetOverridden(XrefProp.Color, value); }
+        internal bool IsLinetypeOverridden { get => IsOverridden(XrefProp.Linetype); set => SetOverridden(XrefProp.Linetype, value); }
+        internal bool IsLineWeightOverridden { get => IsOverridden(XrefProp.Lineweight); set => SetOverridden(XrefProp.Lineweight, value); }
+        internal bool IsTransparencyOverridden { get => IsOverridden(XrefProp.Transparency); set => SetOverridden(XrefProp.Transparency, value); }
+        internal bool IsPlotStyleOverridden { get => IsOverridden(XrefProp.PlotStyle); set => SetOverridden(XrefProp.PlotStyle, value); }
+        internal bool IsFrozenNewVPOverridden { get => IsOverridden(XrefProp.NewVPFreeze); set => SetOverridden(XrefProp.NewVPFreeze, value); }
+        internal bool IsDescriptionOverridden { get => IsOverridden(XrefProp.Description); set => SetOverridden(XrefProp.Description, value); }
     }
 }
