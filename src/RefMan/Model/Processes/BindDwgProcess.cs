@@ -7,7 +7,7 @@ namespace Brimeto.RefMan.Model.Processes
 {
     class BindDwgProcess : DwgFileProcess
     {
-        private static Lazy<NLog.Logger> _logger = new Lazy<NLog.Logger>((Func<NLog.Logger>)Brimeto.AuthAPI.CMLLoggerManager.ClassLogger);
+        private static Lazy<NLog.Logger> _logger = new Lazy<NLog.Logger>(Brimeto.AuthAPI.CMLLoggerManager.ClassLogger);
         public static NLog.Logger Logger
         {
             get { return _logger.Value; }
@@ -103,37 +103,37 @@ namespace Brimeto.RefMan.Model.Processes
                     // during an xref bind and so came in nested.
                     if (xrefEntry != null && xrefEntry.Bind || NestedRasters.ContainsKey(dictEntry.Key)) {
 
-                        var xrefFullPath2Search = xrefEntryKey.PathName;
-                        if (!System.IO.Path.IsPathRooted(xrefFullPath2Search))
+                        var sourceRasterFullPath = xrefEntryKey.PathName;
+                        if (!System.IO.Path.IsPathRooted(sourceRasterFullPath))
                         {
                             // Relative image paths are resolved against the host drawing's folder
                             // first.
-                            xrefFullPath2Search = System.IO.Path.GetFullPath(System.IO.Path.Combine(xrefEntryKey.DwgDirectory, xrefFullPath2Search));
+                            sourceRasterFullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(xrefEntryKey.DwgDirectory, sourceRasterFullPath));
 
-                            if (!System.IO.File.Exists(xrefFullPath2Search) && NestedRasters.ContainsKey(dictEntry.Key))
+                            if (!System.IO.File.Exists(sourceRasterFullPath) && NestedRasters.ContainsKey(dictEntry.Key))
                             {
                                 var nestedXrefEntry = xrefDataMng.GetXrefEntryFromFileName(NestedRasters[dictEntry.Key]);
-                                xrefFullPath2Search = System.IO.Path.GetFullPath(System.IO.Path.Combine(nestedXrefEntry.DirectoryName, xrefEntryKey.PathName));
+                                sourceRasterFullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(nestedXrefEntry.DirectoryName, xrefEntryKey.PathName));
                             }
                         }
 
-                        if (!System.IO.File.Exists(xrefFullPath2Search))
+                        if (!System.IO.File.Exists(sourceRasterFullPath))
                         {
-                            xrefFullPath2Search = System.IO.Path.Combine(CadFileEntry.DirectoryName, xrefEntryKey.FileName);
+                            sourceRasterFullPath = System.IO.Path.Combine(CadFileEntry.DirectoryName, xrefEntryKey.FileName);
                         }
 
-                        if (!System.IO.File.Exists(xrefFullPath2Search) && NestedRasters.ContainsKey(dictEntry.Key)) {
+                        if (!System.IO.File.Exists(sourceRasterFullPath) && NestedRasters.ContainsKey(dictEntry.Key)) {
                             var nestedXrefEntry = xrefDataMng.GetXrefEntryFromFileName(NestedRasters[dictEntry.Key]);
-                            xrefFullPath2Search = System.IO.Path.Combine(nestedXrefEntry.DirectoryName, xrefEntryKey.FileName);
+                            sourceRasterFullPath = System.IO.Path.Combine(nestedXrefEntry.DirectoryName, xrefEntryKey.FileName);
                         }
 
                         // Last resort is the path the image definition already resolved to when
                         // the drawing was loaded.
-                        if (!System.IO.File.Exists(xrefFullPath2Search)) {
-                            xrefFullPath2Search = rasterImgDef.ActiveFileName;
+                        if (!System.IO.File.Exists(sourceRasterFullPath)) {
+                            sourceRasterFullPath = rasterImgDef.ActiveFileName;
                         }
 
-                        if (System.IO.File.Exists(xrefFullPath2Search)) {
+                        if (System.IO.File.Exists(sourceRasterFullPath)) {
                             // Images are copied flat, by file name only, into the output folder,
                             // so two images with the same file name from different folders
                             // overwrite each other and the last copied wins.
@@ -144,7 +144,7 @@ namespace Brimeto.RefMan.Model.Processes
 
                             try
                             {
-                                System.IO.File.Copy(xrefFullPath2Search, targetRasterFullPath, true);
+                                System.IO.File.Copy(sourceRasterFullPath, targetRasterFullPath, true);
                             }
                             catch (Exception ex) { Logger.Error(ex, "Couldn't copy raster ref."); continue; }
 
@@ -342,7 +342,6 @@ namespace Brimeto.RefMan.Model.Processes
                 }
                 tAcDb.Commit();
             }
-            return;
         }
 
         private IDictionary<string, ObjectId> GetXrefsToBind(Database acDb, CadFileEntry CadFileEntry, CadFileProcessCfg Cfg)

@@ -88,7 +88,7 @@ namespace Brimeto.RefMan.Model.Processes
 
         #region Xref
         /// <summary>
-        /// Açılmış ve okunmuş dosyaların içindeys Xref listesini Cfg'ye kaydeder.
+        /// Stores in Cfg the list of references read from an opened drawing.
         /// </summary>
         public void AddReadXrefs(CadFileEntry CadFileEntry, IEnumerable<XrefEntry> ReadXrefs)
         {
@@ -102,9 +102,9 @@ namespace Brimeto.RefMan.Model.Processes
         /// </summary>
         public IEnumerable<XrefEntry> PopReadXrefs(CadFileEntry CadFileEntry)
         {
-            IEnumerable<XrefEntry> resultVe = _ReadXrefsData[CadFileEntry];
+            IEnumerable<XrefEntry> readXrefs = _ReadXrefsData[CadFileEntry];
             _ReadXrefsData.Remove(CadFileEntry);
-            return resultVe;
+            return readXrefs;
         }
 
         #endregion Xref

@@ -30,15 +30,15 @@ namespace Brimeto.RefMan.Model.Processes
                     XrefGraphNode node = (XrefGraphNode)(parent.Out(i));
                     var xrefName = node.Name;
 
-                    XrefEntry XrefEntry;
+                    XrefEntry xrefEntryKey;
                     using (BlockTableRecord btr = (BlockTableRecord)tr.GetObject(node.BlockTableRecordId, OpenMode.ForRead))
                     {
-                        XrefEntry = new XrefEntry(CadFileEntry.DirectoryName, btr.PathName, xrefName, btr.Name);
+                        xrefEntryKey = new XrefEntry(CadFileEntry.DirectoryName, btr.PathName, xrefName, btr.Name);
                     }
 
                     // Entries are matched by file name only, so two references with the same file
                     // name in different folders share one setting.
-                    var xrefDataEntry = XrefDataManager.GetXrefEntryFromFileName(XrefEntry.FileName);
+                    var xrefDataEntry = XrefDataManager.GetXrefEntryFromFileName(xrefEntryKey.FileName);
 
                     if (xrefDataEntry != null && xrefDataEntry.Delete == true)
                     {
@@ -54,31 +54,31 @@ namespace Brimeto.RefMan.Model.Processes
                                         // Erasing an entity on a frozen or locked layer fails, so
                                         // the layer is opened for write and unlocked and thawed
                                         // for the erase, then restored to its former state.
-                                        bool Frozen = false;
-                                        bool Locked = false;
+                                        bool frozen = false;
+                                        bool locked = false;
 
-                                        ObjectId id2 = entity.LayerId;
-                                        using (LayerTableRecord entity2 = (LayerTableRecord)tr.GetObject(id2, OpenMode.ForRead))
+                                        ObjectId layerId = entity.LayerId;
+                                        using (LayerTableRecord layer = (LayerTableRecord)tr.GetObject(layerId, OpenMode.ForRead))
                                         {
-                                            if (entity2.IsFrozen || entity2.IsLocked)
-                                                entity2.UpgradeOpen();
+                                            if (layer.IsFrozen || layer.IsLocked)
+                                                layer.UpgradeOpen();
 
-                                            if (entity2.IsFrozen)
+                                            if (layer.IsFrozen)
                                             {
-                                                Frozen = true;
-                                                entity2.IsFrozen = false;
+                                                frozen = true;
+                                                layer.IsFrozen = false;
                                             }
 
-                                            if (entity2.IsLocked)
+                                            if (layer.IsLocked)
                                             {
-                                                Locked = true;
-                                                entity2.IsLocked = false;
+                                                locked = true;
+                                                layer.IsLocked = false;
                                             }
 
                                             entity.Erase();
 
-                                            if (Frozen) entity2.IsFrozen = true;
-                                            if (Locked) entity2.IsLocked = true;
+                                            if (frozen) layer.IsFrozen = true;
+                                            if (locked) layer.IsLocked = true;
                                         }
                                     }
                                 }

@@ -1,4 +1,3 @@
-using Autodesk.AutoCAD.DatabaseServices;
 using System.Collections.Generic;
 
 namespace Brimeto.RefMan.Model.Processes
@@ -13,21 +12,21 @@ namespace Brimeto.RefMan.Model.Processes
         /// </summary>
         protected override int _ProcessDb(Database acDb, CadFileEntry CadFileEntry, CadFileProcessCfg Cfg)
         {
-            var ReadXrefs = ReadDwg_Raster(acDb, CadFileEntry);
-            ReadXrefs.AddRange(ReadDwg_Xref(acDb, CadFileEntry));
+            var readXrefs = ReadDwg_Raster(acDb, CadFileEntry);
+            readXrefs.AddRange(ReadDwg_Xref(acDb, CadFileEntry));
 
-            Cfg.AddReadXrefs(CadFileEntry, ReadXrefs);
+            Cfg.AddReadXrefs(CadFileEntry, readXrefs);
             return 0;
         }
 
         /// <summary>
-        /// Rasterlara göre XREF verilerini okur.
+        /// Reads the reference data of the raster images.
         /// </summary>
         private List<XrefEntry> ReadDwg_Raster(Database acDb, CadFileEntry CadFileEntry)
         {
             // Returns null for a missing database, which makes AddRange in _ProcessDb throw.
             if (acDb == null) return null;
-            var XrefsEntry = new List<XrefEntry>();
+            var xrefEntries = new List<XrefEntry>();
 
             using (var tr = acDb.TransactionManager.StartTransaction())
             {
@@ -46,8 +45,7 @@ namespace Brimeto.RefMan.Model.Processes
                             {
                                 // The dictionary key serves as both the reference name and the
                                 // block name for images.
-                                var XrefEntry = new XrefEntry(CadFileEntry.DirectoryName, item.SourceFileName, e.Key, e.Key);
-                                XrefsEntry.Add(XrefEntry);
+                                xrefEntries.Add(new XrefEntry(CadFileEntry.DirectoryName, item.SourceFileName, e.Key, e.Key));
                             }
                         }
                     }
@@ -56,16 +54,16 @@ namespace Brimeto.RefMan.Model.Processes
                 tr.Commit();
             }
 
-            return XrefsEntry;
+            return xrefEntries;
         }
 
         /// <summary>
-        /// XREF'lara göre XREF verilerini okur.
+        /// Reads the reference data of the drawing references.
         /// </summary>
         private List<XrefEntry> ReadDwg_Xref(Database acDb, CadFileEntry CadFileEntry)
         {
             if (acDb == null) return null;
-            var XrefsEntry = new List<XrefEntry>();
+            var xrefEntries = new List<XrefEntry>();
 
             using (var tr = acDb.TransactionManager.StartTransaction())
             {
@@ -75,21 +73,21 @@ namespace Brimeto.RefMan.Model.Processes
                 for (int i = 0; i < parent.NumOut; i++)
                 {
                     XrefGraphNode node = (XrefGraphNode)(parent.Out(i));
-                    var XrefName = node.Name;
+                    var xrefName = node.Name;
 
-                    XrefEntry XrefEntry;
+                    XrefEntry xrefEntry;
                     using (BlockTableRecord btr = (BlockTableRecord)tr.GetObject(node.BlockTableRecordId, OpenMode.ForRead))
                     {
-                        XrefEntry = new XrefEntry(CadFileEntry.DirectoryName, btr.PathName, XrefName, btr.Name);
+                        xrefEntry = new XrefEntry(CadFileEntry.DirectoryName, btr.PathName, xrefName, btr.Name);
                     }
 
-                    XrefsEntry.Add(XrefEntry);
+                    xrefEntries.Add(xrefEntry);
                 }
 
                 tr.Commit();
             }
 
-            return XrefsEntry;
+            return xrefEntries;
         }
     }
 }

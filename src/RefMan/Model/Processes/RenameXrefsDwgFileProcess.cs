@@ -44,9 +44,9 @@ namespace Brimeto.RefMan.Model.Processes
                             var r = tr.GetObject(item.Value, OpenMode.ForRead) as RasterImageDef;
                             if (r != null && !r.IsErased)
                             {
-                                var XrefEntry = new XrefEntry(CadFileEntry.DirectoryName, r.SourceFileName, item.Key, item.Key);
+                                var xrefEntryKey = new XrefEntry(CadFileEntry.DirectoryName, r.SourceFileName, item.Key, item.Key);
 
-                                var xrefDataEntry = XrefDataManager.GetXrefEntryFromFileName(XrefEntry.FileName);
+                                var xrefDataEntry = XrefDataManager.GetXrefEntryFromFileName(xrefEntryKey.FileName);
 
                                 // Only entries whose path actually changed are touched.
                                 if (xrefDataEntry != null && xrefDataEntry.PathName != xrefDataEntry.NewPathName)
@@ -55,7 +55,7 @@ namespace Brimeto.RefMan.Model.Processes
 
                                     // A failure to set the source path is swallowed so the other
                                     // images are still processed.
-                                    try { r.SourceFileName = xrefDataEntry.NewPathName; } catch (Autodesk.AutoCAD.Runtime.Exception e) { e.ToString(); }
+                                    try { r.SourceFileName = xrefDataEntry.NewPathName; } catch (Autodesk.AutoCAD.Runtime.Exception) { }
 
                                     var newName = Path.GetFileNameWithoutExtension(xrefDataEntry.NewFileName);
                                     if (item.Key != newName)
@@ -109,21 +109,21 @@ namespace Brimeto.RefMan.Model.Processes
                 XrefGraphNode parent = graph.HostDrawing;
                 for (int i = 0; i < parent.NumOut; i++)
                 {
-                    var node = (XrefGraphNode)(parent.Out(i) as XrefGraphNode);
+                    var node = parent.Out(i) as XrefGraphNode;
                     if (node == null)
                     {
                         continue;
                     }
 
-                    var XrefName = node.Name;
+                    var xrefName = node.Name;
 
-                    XrefEntry XrefEntry;
+                    XrefEntry xrefEntryKey;
                     using (BlockTableRecord btr = (BlockTableRecord)tr.GetObject(node.BlockTableRecordId, OpenMode.ForRead))
                     {
-                        XrefEntry = new XrefEntry(CadFileEntry.DirectoryName, btr.PathName, XrefName, btr.Name);
+                        xrefEntryKey = new XrefEntry(CadFileEntry.DirectoryName, btr.PathName, xrefName, btr.Name);
                     }
 
-                    var xrefDataEntry = XrefDataManager.GetXrefEntryFromFileName(XrefEntry.FileName);
+                    var xrefDataEntry = XrefDataManager.GetXrefEntryFromFileName(xrefEntryKey.FileName);
 
                     if (xrefDataEntry != null && xrefDataEntry.PathName != xrefDataEntry.NewPathName)
                     {
@@ -140,13 +140,13 @@ namespace Brimeto.RefMan.Model.Processes
                             {
                                 // Layer states are captured under the old name before the block is
                                 // renamed, then moved to the new name after reload.
-                                var LayerStateManager = new LayerStateManager(acDb, XrefName);
+                                var layerStateManager = new LayerStateManager(acDb, xrefName);
 
                                 btr.Name = newName;
 
                                 acDb.ReloadXrefs(new ObjectIdCollection { btr.Id });
 
-                                LayerStateManager.RenameXref(newName);
+                                layerStateManager.RenameXref(newName);
                             }
                             catch (Exception)
                             {
