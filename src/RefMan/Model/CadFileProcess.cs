@@ -33,9 +33,9 @@ namespace Brimeto.RefMan.Model
 		}
 		OperationStatus result = OperationStatus.NotFinished;
 		Exception _Exception = null;
-		// All operations which are not retriable
-		static OperationStatus[] NotRetriableOperations = new[] { OperationStatus.Success, OperationStatus.NotFinished, OperationStatus.BindInsertLayerConflict };
-		static OperationStatus[] ReportableOperations= new[] { 
+		// All statuses which may not be retried
+		static OperationStatus[] NotRetriableStatuses = new[] { OperationStatus.Success, OperationStatus.NotFinished, OperationStatus.BindInsertLayerConflict };
+		static OperationStatus[] ReportableStatuses = new[] { 
 			OperationStatus.UnknownError,
 			OperationStatus.DwgIsNotReadable,
 		};
@@ -64,8 +64,8 @@ namespace Brimeto.RefMan.Model
 				OnPropertyChanged(nameof(Result));
 			}
 		}
-		public bool MayBeRetried => !NotRetriableOperations.Contains(Result);
-		public bool MaySendReport => ReportableOperations.Contains(Result);
+		public bool MayBeRetried => !NotRetriableStatuses.Contains(Result);
+		public bool MaySendReport => ReportableStatuses.Contains(Result);
 		public Exception Exception 
 		{
 			get => _Exception;
@@ -160,9 +160,9 @@ namespace Brimeto.RefMan.Model
 			else if(Exception==null && Result==OperationStatus.NotFinished)
 			{
 				// Walks the flag bits upward from the current one, so operations always run in
-				// ascending flag order; 0 starts at 1, and bits from 32 up are never reached.
+				// ascending flag order; 0 starts at 1, and bits above Write are never reached.
 				int i = (int)CurrentOperation;
-				while (i < 32)
+				while (i < (int)CadFileOperations.Write)
 				{
 					if (i == 0) i = 1;
 					else i = i * 2;
@@ -210,7 +210,7 @@ namespace Brimeto.RefMan.Model
 
 				// The drawing opens exclusively whenever Write is requested, even while earlier
 				// steps only read it.
-				using (global::Autodesk.AutoCAD.DatabaseServices.Database dwg = LoadDwg(Operations.HasFlag(CadFileOperations.Write)))
+				using (Database dwg = LoadDwg(Operations.HasFlag(CadFileOperations.Write)))
 				{
 					// LoadDwg has already set Result and Exception.
 					if (dwg == null)
@@ -281,7 +281,7 @@ namespace Brimeto.RefMan.Model
 			Working = false;
 		}
 
-		private Autodesk.AutoCAD.DatabaseServices.Database LoadDwg(bool forWrite)
+		private Database LoadDwg(bool forWrite)
 		{
 			// Binding saves to the bind path; other runs save to the save path.
 			string savePath = Operations.HasFlag(CadFileOperations.BindXrefs) ? Cfg.GetBindPath(CadFileEntry) : Cfg.GetSavePath(CadFileEntry) ;
@@ -299,7 +299,7 @@ namespace Brimeto.RefMan.Model
 				Logger.Error(Exception, "[LoadDwg Exception]: " + CadFileEntry.PathName);
 				return null;
 			}
-			global::Autodesk.AutoCAD.DatabaseServices.Database dwg = new Autodesk.AutoCAD.DatabaseServices.Database(false, true);
+			Database dwg = new Database(false, true);
 			if (forWrite)
 			{
 				// A backup is made only when the drawing would be overwritten in place; an
@@ -321,7 +321,7 @@ namespace Brimeto.RefMan.Model
 				}
 				try
 				{
-					dwg.ReadDwgFile(CadFileEntry.PathName, global::Autodesk.AutoCAD.DatabaseServices.FileOpenMode.OpenForReadAndWriteNoShare, false, null);
+					dwg.ReadDwgFile(CadFileEntry.PathName, FileOpenMode.OpenForReadAndWriteNoShare, false, null);
 				}
 				catch (Autodesk.AutoCAD.Runtime.Exception ex)
 				{
@@ -336,7 +336,7 @@ namespace Brimeto.RefMan.Model
 			{
 				try
 				{
-					dwg.ReadDwgFile(CadFileEntry.PathName, global::Autodesk.AutoCAD.DatabaseServices.FileOpenMode.OpenForReadAndAllShare, false, null);
+					dwg.ReadDwgFile(CadFileEntry.PathName, FileOpenMode.OpenForReadAndAllShare, false, null);
 				}
 				catch (Autodesk.AutoCAD.Runtime.Exception ex)
 				{
@@ -352,11 +352,11 @@ namespace Brimeto.RefMan.Model
 			dwg.CloseInput(true);
 			return dwg;
 		}
-		private void WriteDwg(Autodesk.AutoCAD.DatabaseServices.Database acDb)
+		private void WriteDwg(Database acDb)
 		{
 			WriteDwg(acDb, Cfg.AutoCadVersion.ReadFromDwg ? acDb.OriginalFileVersion : Cfg.AutoCadVersion.DwgVersion);
 		}
-		private void WriteDwg(Autodesk.AutoCAD.DatabaseServices.Database acDb, DwgVersion version)
+		private void WriteDwg(Database acDb, DwgVersion version)
 		{
 			if (acDb == null)
 				return;
