@@ -25,13 +25,13 @@ namespace Brimeto.RefMan.AutoCAD
             StartCmd();
             try
             {
-                var RefManWindow = new View.MainWindow()
+                var refManWindow = new View.MainWindow()
                 {
                     DataContext = new ModelView.DataEntry()
                 };
 
                 // Modal, so execution waits here until the user closes the window.
-                RefManWindow.ShowDialog();
+                refManWindow.ShowDialog();
             }
             catch (System.Exception ex)
             { ProcessException(ex); }

@@ -345,13 +345,13 @@ namespace Brimeto.RefMan.Model
 				xe.MakePathRelative();
 			}
 		}
-		public void SearchReplaceXrefPath(string SearchReplaceOldText, string SearchReplaceNewText)
+		public void SearchReplaceXrefPath(string searchReplaceOldText, string searchReplaceNewText)
 		{
 			// Both texts must be non-empty; an empty replacement is treated as no request.
-			if (String.IsNullOrEmpty(SearchReplaceOldText) || String.IsNullOrEmpty(SearchReplaceNewText)) return;
+			if (String.IsNullOrEmpty(searchReplaceOldText) || String.IsNullOrEmpty(searchReplaceNewText)) return;
 			foreach(XrefEntry xe in Cfg.XrefDataManager.XrefEntries)
 			{
-				xe.NewPathName = xe.NewPathName.Replace(SearchReplaceOldText, SearchReplaceNewText);
+				xe.NewPathName = xe.NewPathName.Replace(searchReplaceOldText, searchReplaceNewText);
 			}
 		}
 

@@ -109,10 +109,10 @@ namespace Brimeto.RefMan.Model
 
         public XrefEntry GetXrefEntryFromFileName(string FileName) {
 
-            var sPath = FileName.ToUpperInvariant();
+            var sFileName = FileName.ToUpperInvariant();
 
-            if (XrefEntryDataSimple.ContainsKey(sPath))
-                return XrefEntryDataSimple[sPath];            
+            if (XrefEntryDataSimple.ContainsKey(sFileName))
+                return XrefEntryDataSimple[sFileName];            
             return null;
         }
 

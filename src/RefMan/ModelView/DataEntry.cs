@@ -88,7 +88,7 @@ namespace Brimeto.RefMan.ModelView
         }
 
         #endregion
-        #region DataEntry.Searsh/Replace
+        #region DataEntry.Search/Replace
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private string _searchReplaceNewText;
 
@@ -192,7 +192,7 @@ namespace Brimeto.RefMan.ModelView
         /// </summary>
         private bool OperationFilter(bool value)
         {
-            return value && Model.Status != Brimeto.RefMan.Model.RefManStatus.UpdatesAvailable && Model.Status != Brimeto.RefMan.Model.RefManStatus.Working;
+            return value && Model.Status != RefManStatus.UpdatesAvailable && Model.Status != RefManStatus.Working;
         }
 
         public string SelectOperationScreenVisibility
